@@ -1,0 +1,3 @@
+namespace LorbeFen.Licensing;
+
+public record OptionAccordee(string OptionCode, string Valeur);
