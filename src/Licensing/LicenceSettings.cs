@@ -48,6 +48,7 @@ public sealed class LicenceSettings
 
     private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorbeFen", "licence.json");
 
+    [System.Text.Json.Serialization.JsonIgnore]
     public string MotDePasseEnClair => SecretProtector.Unprotect(ProtectedPassword);
 
     public void Definir(string email, string motDePasseEnClair, string identifiant = "")
