@@ -50,9 +50,6 @@ public partial class EcrituresRejeteesWindow : Window
         }
 
         GrilleRejets.ItemsSource = rejets.Select(e => new Ligne(e)).ToList();
-        // The message line stays visible only when the list is empty. A non-empty reload hides an
-        // earlier batch result.
-        TxtMessage.Visibility = rejets.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         if (rejets.Count == 0) Message("Aucune écriture rejetée pour cette base.");
         // Replacing ItemsSource clears the selection, so the detail pane is reset explicitly.
         AfficherDetail(null);

@@ -19,7 +19,7 @@ public partial class LicenceLoginWindow : Window
     public string MotDePasseUtilise { get; private set; } = "";
     public string IdentifiantUtilise { get; private set; } = "";
 
-    private readonly LicenceClient _client = new("https://licence.cymedor.example");
+    private readonly LicenceClient _client = new();
 
     public LicenceLoginWindow(string? emailPreRempli = null)
     {
@@ -65,7 +65,7 @@ public partial class LicenceLoginWindow : Window
             // The identifier is always the email here, so NomAffiche below always ends up as the
             // email.
             var identifiant = email;
-            var res = await _client.EssayerConnexionAsync(email, motDePasse, identifiant);
+            var res = await _client.ConnexionAsync(email, motDePasse, identifiant);
             // A null result covers bad credentials, an expired licence and revoked access, so one
             // message serves all three.
             if (res is null)
@@ -113,7 +113,7 @@ public partial class LicenceLoginWindow : Window
     {
         // The typed email is escaped so characters such as '+' or '&' cannot break the query
         // string.
-        var url = "https://licence.cymedor.example/mot-de-passe-oublie.html?application=SCDCABINET&email="
+        var url = "https://licence.cymedor.com/mot-de-passe-oublie.html?application=SCDCABINET&email="
                   + Uri.EscapeDataString(EmailBox.Text);
         // UseShellExecute is needed on .NET 8 so the URL opens in the default browser.
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
