@@ -52,7 +52,9 @@ public static class Programme
         var session = LicenceSession.Current;
         var serveur = new ScdServeurClient(settings.UrlBase, session.EmailCompte, session.MotDePasseCompteEnClair, session.IdentifiantUtilise);
 
+        // La fenêtre de connexion a pu devenir MainWindow : c'est la fenêtre principale qui le devient.
+        app.MainWindow = new MainWindow(serveur, settings.UrlBase);
         app.ShutdownMode = ShutdownMode.OnMainWindowClose;
-        app.Run(new MainWindow(serveur, settings.UrlBase));
+        app.Run(app.MainWindow);
     }
 }
