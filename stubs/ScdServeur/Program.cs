@@ -32,15 +32,7 @@ public static class ScdServeurStandIn
         // Serveurs relais et leurs dossiers.
         app.MapGet("/api/serveurs", () => { lock (etat) return Results.Json(etat.Serveurs.ToList()); });
         app.MapPost("/api/serveurs/{id}/cle", (string id) =>
-        {
-            lock (etat)
-            {
-                var serveur = etat.Serveurs.Find(s => s.Id == id);
-                if (serveur is null) return Inconnu("Serveur", id);
-                serveur.CleApi = NouvelleCle();
-                return Results.Json(new { cleApi = serveur.CleApi });
-            }
-        });
+            SurElement(etat, () => etat.Serveurs.Find(s => s.Id == id), "Serveur", id, s => Results.Json(new { cleApi = s.CleApi = NouvelleCle() })));
         app.MapDelete("/api/serveurs/{id}", (string id) =>
         {
             lock (etat)
@@ -72,13 +64,7 @@ public static class ScdServeurStandIn
         {
             if (string.IsNullOrWhiteSpace(corps.Nom))
                 return Results.BadRequest(new { message = "Le nom du client ne peut pas être vide." });
-            lock (etat)
-            {
-                var client = etat.Clients.Find(c => c.Id == id);
-                if (client is null) return Inconnu("Client", id);
-                client.Nom = corps.Nom.Trim();
-                return Results.NoContent();
-            }
+            return SurElement(etat, () => etat.Clients.Find(c => c.Id == id), "Client", id, c => { c.Nom = corps.Nom.Trim(); return Results.NoContent(); });
         });
         app.MapDelete("/api/clients/{id}", (string id) =>
         {
@@ -93,25 +79,9 @@ public static class ScdServeurStandIn
         // Postes.
         app.MapGet("/api/postes", () => { lock (etat) return Results.Json(etat.Postes.ToList()); });
         app.MapPost("/api/postes/{id}/cle", (string id) =>
-        {
-            lock (etat)
-            {
-                var poste = etat.Postes.Find(p => p.Id == id);
-                if (poste is null) return Inconnu("Poste", id);
-                poste.CleApi = NouvelleCle();
-                return Results.Json(new { cleApi = poste.CleApi });
-            }
-        });
+            SurElement(etat, () => etat.Postes.Find(p => p.Id == id), "Poste", id, p => Results.Json(new { cleApi = p.CleApi = NouvelleCle() })));
         app.MapPost("/api/postes/{id}/reinitialiser-admin", (string id) =>
-        {
-            lock (etat)
-            {
-                var poste = etat.Postes.Find(p => p.Id == id);
-                if (poste is null) return Inconnu("Poste", id);
-                poste.AdminAReinitialiser = true;
-                return Results.NoContent();
-            }
-        });
+            SurElement(etat, () => etat.Postes.Find(p => p.Id == id), "Poste", id, p => { p.AdminAReinitialiser = true; return Results.NoContent(); }));
         app.MapDelete("/api/postes/{id}", (string id) =>
         {
             lock (etat) return etat.Postes.RemoveAll(p => p.Id == id) == 0 ? Inconnu("Poste", id) : Results.NoContent();
@@ -129,29 +99,14 @@ public static class ScdServeurStandIn
 
         // Journaux sous contrôle d'un dossier.
         app.MapGet("/api/dossiers/{id}/journaux-controle", (string id) =>
-        {
-            lock (etat)
+            SurElement(etat, () => etat.Dossiers.Find(d => d.Id == id), "Dossier", id, d => Results.Json(new
             {
-                var dossier = etat.Dossiers.Find(d => d.Id == id);
-                if (dossier is null) return Inconnu("Dossier", id);
-                return Results.Json(new
-                {
-                    journauxSousControle = dossier.JournauxSousControle.ToList(),
-                    dossier.JournauxDisponibles,
-                    dossier.JournalSituationDisponible
-                });
-            }
-        });
+                journauxSousControle = d.JournauxSousControle.ToList(),
+                d.JournauxDisponibles,
+                d.JournalSituationDisponible
+            })));
         app.MapPut("/api/dossiers/{id}/journaux-controle", (string id, CorpsCodes corps) =>
-        {
-            lock (etat)
-            {
-                var dossier = etat.Dossiers.Find(d => d.Id == id);
-                if (dossier is null) return Inconnu("Dossier", id);
-                dossier.JournauxSousControle = corps.Codes ?? new List<string>();
-                return Results.NoContent();
-            }
-        });
+            SurElement(etat, () => etat.Dossiers.Find(d => d.Id == id), "Dossier", id, d => { d.JournauxSousControle = corps.Codes ?? new List<string>(); return Results.NoContent(); }));
 
         // Écritures rejetées : seules celles encore en attente sont listées.
         app.MapGet("/api/dossiers/{id}/ecritures-rejetees", (string id) =>
@@ -176,15 +131,13 @@ public static class ScdServeurStandIn
         return app;
     }
 
-    private static IResult ChangerEcriture(Etat etat, string id, Action<Ecriture> changement)
+    private static IResult ChangerEcriture(Etat etat, string id, Action<Ecriture> changement) =>
+        SurElement(etat, () => etat.Ecritures.Find(e => e.Id == id), "Écriture", id, e => { changement(e); return Results.NoContent(); });
+
+    /// <summary>Agit, sous le verrou de l'état, sur l'élément trouvé ; 404 avec un message s'il est inconnu.</summary>
+    private static IResult SurElement<T>(Etat etat, Func<T?> trouver, string quoi, string id, Func<T, IResult> action) where T : class
     {
-        lock (etat)
-        {
-            var ecriture = etat.Ecritures.Find(e => e.Id == id);
-            if (ecriture is null) return Inconnu("Écriture", id);
-            changement(ecriture);
-            return Results.NoContent();
-        }
+        lock (etat) return trouver() is { } element ? action(element) : Inconnu(quoi, id);
     }
 
     private static IResult Inconnu(string quoi, string id) => Results.NotFound(new { message = $"{quoi} introuvable : {id}." });
