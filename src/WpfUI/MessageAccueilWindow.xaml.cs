@@ -61,8 +61,9 @@ public partial class MessageAccueilWindow : Window
             BtnEnregistrer.IsEnabled = true;
             return;
         }
-        // Setting DialogResult closes the dialog, so success needs no explicit Close.
-        DialogResult = true;
+        // Setting DialogResult closes the dialog, so success needs no explicit Close. A Cancel
+        // clicked during the save has already closed it, and setting it then would throw.
+        if (IsVisible) DialogResult = true;
     }
 
     private void OnAnnuler(object sender, RoutedEventArgs e)
