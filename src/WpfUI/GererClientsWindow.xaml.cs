@@ -27,7 +27,7 @@ public partial class GererClientsWindow : Window
         Loaded += async (_, _) => await ChargerAsync();
     }
 
-    private async System.Threading.Tasks.Task ChargerAsync()
+    private async Task ChargerAsync()
     {
         var liste = await _serveur.ListerClientsAsync();
         ListeClients.ItemsSource = liste;

@@ -47,7 +47,7 @@ public partial class GererPostesWindow : Window
         Loaded += async (_, _) => await ChargerAsync();
     }
 
-    private async System.Threading.Tasks.Task ChargerAsync()
+    private async Task ChargerAsync()
     {
         var postes = await _serveur.ListerPostesAsync();
         // Each workstation is wrapped in a view model so the template can bind to the computed

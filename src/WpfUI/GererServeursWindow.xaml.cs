@@ -33,7 +33,7 @@ public partial class GererServeursWindow : Window
         Loaded += async (_, _) => await ChargerAsync();
     }
 
-    private async System.Threading.Tasks.Task ChargerAsync()
+    private async Task ChargerAsync()
     {
         ListeServeurs.ItemsSource = await _serveur.ListerServeursAsync();
     }
